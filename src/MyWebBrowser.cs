@@ -85,6 +85,7 @@ namespace EdgeBrowserControl
         public async void initEdgeWebView()
         {
             webView2 = new WebView2();
+            webView2.CoreWebView2InitializationCompleted += WebView2_CoreWebView2InitializationCompleted;
             // sUserDataPath is read only here, so it must be set before this method runs to take
             // effect.
             if (sUserDataPath != null)
@@ -94,7 +95,6 @@ namespace EdgeBrowserControl
 
             webView2.Dock = DockStyle.Fill;
             webView2.Tag = this;
-            webView2.CoreWebView2InitializationCompleted += WebView2_CoreWebView2InitializationCompleted;
             this.Controls.Add(webView2);
             webView2.BringToFront();
         }

@@ -83,6 +83,18 @@ namespace EdgeBrowserControl.Tests
             Assert.False(File.Exists(events[0].Path));
 
             assertCompleted(download(false));
+
+            MyWebBrowser.sUserDataPath = Path.Combine(folder, "data");
+            try
+            {
+                events = download(false);
+            }
+            finally
+            {
+                MyWebBrowser.sUserDataPath = null;
+            }
+            Assert.True(Directory.Exists(Path.Combine(folder, "data")));
+            assertCompleted(events);
         }
 
         [Fact]

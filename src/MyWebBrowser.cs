@@ -86,17 +86,17 @@ namespace EdgeBrowserControl
         {
             webView2 = new WebView2();
             webView2.CoreWebView2InitializationCompleted += WebView2_CoreWebView2InitializationCompleted;
+            webView2.Dock = DockStyle.Fill;
+            webView2.Tag = this;
+            this.Controls.Add(webView2);
+            webView2.BringToFront();
+
             // sUserDataPath is read only here, so it must be set before this method runs to take
             // effect.
             if (sUserDataPath != null)
             {
                 await webView2.EnsureCoreWebView2Async(await CoreWebView2Environment.CreateAsync(null, sUserDataPath));
             }
-
-            webView2.Dock = DockStyle.Fill;
-            webView2.Tag = this;
-            this.Controls.Add(webView2);
-            webView2.BringToFront();
         }
 
         private void CoreWebView2_DownloadStarting(object sender, CoreWebView2DownloadStartingEventArgs e)
@@ -122,7 +122,7 @@ namespace EdgeBrowserControl
         {
             if (sender is CoreWebView2DownloadOperation downLoadInfo)
             {
-                DownloadStateChanged.Invoke(this, new DownloadEventArgs(downLoadInfo));
+                DownloadStateChanged?.Invoke(this, new DownloadEventArgs(downLoadInfo));
             }
         }
 

@@ -145,8 +145,7 @@ namespace EdgeBrowserControl
 
             Uri uri;
             // Relative or malformed addresses are ignored without any error.
-            bool result = Uri.TryCreate(url, UriKind.Absolute, out uri);
-            if (result)
+            if (Uri.TryCreate(url, UriKind.Absolute, out uri))
             {
 
                 if (webView2 != null)

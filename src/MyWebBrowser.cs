@@ -104,10 +104,10 @@ namespace EdgeBrowserControl
             if(this.DownloadStarting == null && this.DownloadStateChanged == null)
                 return;   
  
-            DownloadStartEventArgs ee = new DownloadStartEventArgs(e);
-            DownloadStarting?.Invoke(this, ee);
+            DownloadStartEventArgs startArgs = new DownloadStartEventArgs(e);
+            DownloadStarting?.Invoke(this, startArgs);
             // A host that sets Cancel stops the download, and no progress is reported for it.
-            if (ee.Cancel)
+            if (startArgs.Cancel)
             {
                 e.Cancel = true;
                 return;
@@ -120,9 +120,9 @@ namespace EdgeBrowserControl
 
         private void DownloadOperation_StateChanged(object sender, object e)
         {
-            if (sender is CoreWebView2DownloadOperation downLoadInfo)
+            if (sender is CoreWebView2DownloadOperation downloadOperation)
             {
-                DownloadStateChanged?.Invoke(this, new DownloadEventArgs(downLoadInfo));
+                DownloadStateChanged?.Invoke(this, new DownloadEventArgs(downloadOperation));
             }
         }
 
